@@ -127,7 +127,7 @@ namespace USBClassLibrary
         // Gets invoked when a serial port gets attached/removed from the system.
         private void SerialPortService_PortsChanged(object sender, SerialPortsChangedArgs e)
         {
-            if (e.EventType == SerialPortChangedEvents.Added)
+            if (e.EventType == SerialPortService.EventType.Insertion)
             {
                 DebugUtils.Trace("UsbCommChannel - COM port inserted");
                 _last_port_insertion_tick = Environment.TickCount;
