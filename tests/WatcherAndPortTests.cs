@@ -54,7 +54,6 @@ namespace USBClassLibrary.Tests
 
             device.Plug();
             Assert.True(changed.WaitOne(2000));
-            Assert.Equal(device.port_names, service.GetAvailableSerialPorts());
             Assert.Equal(SerialPortService.EventType.Insertion, changes[0].EventType);
             Assert.Equal(device.port_names, changes[0].SerialPorts);
             device.Unplug();
@@ -65,6 +64,7 @@ namespace USBClassLibrary.Tests
             service.CleanUp();
             device.Plug();
             Assert.False(changed.WaitOne(300));
+            Assert.Equal(device.port_names, service.GetAvailableSerialPorts());
         }
 
         [Fact]
