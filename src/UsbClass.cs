@@ -95,6 +95,8 @@ namespace USBClassLibrary
             string vid_pid = String.Format("VID_{0:X4}&PID_{1:X4}", usb_description.vid, usb_description.pid);
             try
             {
+                System.Collections.IEnumerable com_ports = (get_virtual_com_port == GetVirtualComPort.YES)
+                    ? new ManagementObjectSearcher(@"root\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"" + PORTS_CLASS_GUID + "\"").Get() : null;
                 foreach (ManagementObject usb_device in new ManagementObjectSearcher(@"root\cimv2", "SELECT * FROM Win32_PnPEntity").Get())
                 {
                     string device_id = Convert.ToString(usb_device["DeviceID"]);
@@ -111,7 +113,7 @@ namespace USBClassLibrary
 
                     // A virtual COM port names the VID, PID and serial number of its device: FTDIBUS\VID_0403+PID_6010+FT1234A\0000
                     string port_pattern = vid_pid.Replace("&", ".") + "." + Regex.Escape(usb_match.Groups[1].Value);
-                    foreach (ManagementObject port in new ManagementObjectSearcher(@"root\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"" + PORTS_CLASS_GUID + "\"").Get())
+                    foreach (ManagementObject port in com_ports)
                     {
                         Match com_match = Regex.Match(Convert.ToString(port["Caption"]), @"COM\d+");
                         if (com_match.Success && Regex.IsMatch(Convert.ToString(port["DeviceID"]), port_pattern, RegexOptions.IgnoreCase))
