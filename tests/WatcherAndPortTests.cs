@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Management;
 using System.Threading;
+using System.Threading.Tasks;
 using RJCP.IO.Ports;
 using UsbStandIn;
 using Xunit;
@@ -44,7 +46,7 @@ namespace USBClassLibrary.Tests
         }
 
         [Fact]
-        public void SerialPortServiceListsComPortsAndRaisesInsertionAndRemoval()
+        public async Task SerialPortServiceListsComPortsAndRaisesInsertionAndRemoval()
         {
             SerialPortService service = new SerialPortService();
             List<SerialPortsChangedArgs> changes = new List<SerialPortsChangedArgs>();
@@ -64,6 +66,12 @@ namespace USBClassLibrary.Tests
             service.CleanUp();
             device.Plug();
             Assert.False(changed.WaitOne(300));
+            // A port entry without a caption fails that query but leaves the list to later ones, from any thread
+            ManagementObject no_caption = new ManagementObject(new Dictionary<string, object> { { "ClassGuid", "{4D36E978-E325-11CE-BFC1-08002BE10318}" } });
+            lock (ManagementObjectSearcher.pnp_entities) ManagementObjectSearcher.pnp_entities.Add(no_caption);
+            Assert.Throws<System.NullReferenceException>(() => service.GetAvailableSerialPorts());
+            lock (ManagementObjectSearcher.pnp_entities) ManagementObjectSearcher.pnp_entities.Remove(no_caption);
+            Assert.Equal(device.port_names, await Task.Run(() => service.GetAvailableSerialPorts()));
             Assert.Equal(device.port_names, service.GetAvailableSerialPorts());
         }
 

@@ -69,19 +69,25 @@ namespace USBClassLibrary
 
             if (Monitor.TryEnter(_serial_ports_key))
             {
-                // NOT 100% perfect, BUT yet it is the best I have found so far...
-                var searcher = new ManagementObjectSearcher(@"root\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4D36E978-E325-11CE-BFC1-08002BE10318}\"");
-                var ports = new List<string>();
-                foreach (ManagementObject port in searcher.Get())
+                try
                 {
-                    var match = Regex.Match(port["Caption"].ToString(), @"COM\d+");
-                    if (match.Success)
+                    // NOT 100% perfect, BUT yet it is the best I have found so far...
+                    var searcher = new ManagementObjectSearcher(@"root\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4D36E978-E325-11CE-BFC1-08002BE10318}\"");
+                    var ports = new List<string>();
+                    foreach (ManagementObject port in searcher.Get())
                     {
-                        ports.Add(match.Value);
+                        var match = Regex.Match(port["Caption"].ToString(), @"COM\d+");
+                        if (match.Success)
+                        {
+                            ports.Add(match.Value);
+                        }
                     }
+                    serial_port_names = ports.ToArray();
                 }
-                Monitor.Exit(_serial_ports_key);
-                serial_port_names = ports.ToArray();
+                finally
+                {
+                    Monitor.Exit(_serial_ports_key);
+                }
             }
             return serial_port_names;
         }
@@ -113,13 +119,19 @@ namespace USBClassLibrary
         {
             if (Monitor.TryEnter(_serial_ports_key))
             {
-                var availableSerialPorts = GetAvailableSerialPorts();
-                if (!_serial_ports.SequenceEqual(availableSerialPorts))
+                try
                 {
-                    _serial_ports = availableSerialPorts;
-                    PortsChanged.SafeInvoke(null, new SerialPortsChangedArgs(eventType, _serial_ports));
+                    var availableSerialPorts = GetAvailableSerialPorts();
+                    if (!_serial_ports.SequenceEqual(availableSerialPorts))
+                    {
+                        _serial_ports = availableSerialPorts;
+                        PortsChanged.SafeInvoke(null, new SerialPortsChangedArgs(eventType, _serial_ports));
+                    }
                 }
-                Monitor.Exit(_serial_ports_key);
+                finally
+                {
+                    Monitor.Exit(_serial_ports_key);
+                }
             }
         }
     }
