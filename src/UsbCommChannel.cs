@@ -170,7 +170,7 @@ namespace USBClassLibrary
                             }
                             else
                             {
-                                DebugUtils.Trace(String.Format("UsbCommChannel::USBDeviceAttached - detected COM port insertion very recently - probably another signal for same physical event, proceeding"));
+                                DebugUtils.Trace("UsbCommChannel::USBDeviceAttached - detected COM port insertion very recently - probably another signal for same physical event, proceeding");
                             }
                         }
                         else
@@ -205,7 +205,7 @@ namespace USBClassLibrary
                         }
                         else
                         {
-                            DebugUtils.Trace(String.Format("UsbCommChannel::USBDeviceDettached - COM port deletion detected very recently - probably another signal for same physical event, proceeding"));
+                            DebugUtils.Trace("UsbCommChannel::USBDeviceDettached - COM port deletion detected very recently - probably another signal for same physical event, proceeding");
                         }
                     }
                     else
